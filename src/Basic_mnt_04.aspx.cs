@@ -700,7 +700,7 @@ public partial class Modules_Basic_mnt_Basic_mnt_04 : ProjBasePage {
         dtList.DefaultView.RowFilter = "SM_OPERATIVENO is null";
         if (dtList.Rows.Count > dtList.DefaultView.Count) {
             foreach (DataRowView drv in dtList.DefaultView) {
-                drv["SM_OPERATIVENO"] = System.Convert.ToInt16(dtList.Compute("max(SM_OPERATIVENO)", "Trans_ID=" + drv["Trans_ID"].ToString())) + 1;
+                drv["SM_OPERATIVENO"] = System.Convert.ToInt16(dtList.Compute("max(SM_OPERATIVENO)", "Trans_ID='" + drv["Trans_ID"].ToString() + "'") as string) + 1;
                 drv["Key"] = drv["Trans_ID"].ToString() + drv["SM_OPERATIVENO"].ToString();
             }
         }
