@@ -25,6 +25,6 @@ test: $(STANDINS)
 	sqlite3 $(TEST_SITE)/App_Data/registry.db < $(SITE)/App_Data/schema.sql
 	host/serve $(TEST_SITE) $(TEST_PORT) & pid=$$!; \
 	for i in $$(seq 60); do curl -s -o /dev/null http://127.0.0.1:$(TEST_PORT)/SignIn.axd && break; sleep 1; done; \
-	SITE_URL=http://127.0.0.1:$(TEST_PORT)/ dotnet test tests; rc=$$?; kill $$pid; wait $$pid; exit $$rc
+	SITE_URL=http://127.0.0.1:$(TEST_PORT)/ SITE_DB=$(CURDIR)/$(TEST_SITE)/App_Data/registry.db dotnet test tests; rc=$$?; kill $$pid; wait $$pid; exit $$rc
 
 .PHONY: all run test
