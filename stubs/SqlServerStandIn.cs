@@ -148,7 +148,8 @@ namespace SqlServerStandIn
             for (int i = 0; i < items.Count; i++)
             {
                 var item = items[i];
-                var group = NextItem(items, i) as List<object>;
+                var next = NextItem(items, i);
+                var group = next as List<object>;
                 var word = item as string;
                 if (word == null)
                 {
@@ -187,7 +188,7 @@ namespace SqlServerStandIn
                 else if (lower == "?")
                     sb.Append("@p" + ++state.Marks);
                 else if (lower == "+")
-                    sb.Append(NextItem(items, i) is string && char.IsDigit(((string)NextItem(items, i))[0]) ? "+" : "||");
+                    sb.Append(next is string && char.IsDigit(((string)next)[0]) ? "+" : "||");
                 else if (lower == "isnull")
                     sb.Append("ifnull");
                 else if (lower == "varchar" && group != null && group.Count == 1 && Is(group[0], "max"))
