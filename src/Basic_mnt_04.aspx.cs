@@ -234,9 +234,10 @@ public partial class Modules_Basic_mnt_Basic_mnt_04 : ProjBasePage {
         , PATIENT_ID, PATIENT_NAME, Medical_Record_Number, TEL, TEL1
         , TEL2, ADDR, GENDER, RACE_OTHER as RACE_ID
         from Patient
-        where HOSPITAL_ID+PATIENT_ID=?
+        where HOSPITAL_ID+PATIENT_ID=? and HOSPITAL_ID=?
         ");
         aParams.Add(new DBParam("@KEY", sValue));
+        aParams.Add(new DBParam("@HOSPITAL_ID", m_HOSPITAL_ID));
 
         if (!aDB.Query(ref aData, aSql.ToString(), aParams.ToArray())) {
             json = "{l10n_Common.noDataFound}";
@@ -264,10 +265,11 @@ public partial class Modules_Basic_mnt_Basic_mnt_04 : ProjBasePage {
         , convert(varchar(20),Date_of_Discharge,111) as Date_of_Discharge
         , Trans_ID, SM_OPERATIVENO  , Doctor_ID, SM_SURGERYID      
         from Seek_Medical_Advice_Record
-        where Hospital_ID+Patient_ID=?
+        where Hospital_ID+Patient_ID=? and Hospital_ID=?
         order by Trans_ID, SM_OPERATIVENO
         ");
         aParams.Add(new DBParam("@KEY", sValue));
+        aParams.Add(new DBParam("@Hospital_ID", m_HOSPITAL_ID));
 
         if (!aDB.Query(ref aData, aSql.ToString(), aParams.ToArray())) {
             if (aDB.Exception != null) {
@@ -473,7 +475,7 @@ public partial class Modules_Basic_mnt_Basic_mnt_04 : ProjBasePage {
         aSql = string.Format(@"
         --查出將刪除的住院號
         declare @tempTable table(TRANS_ID varchar(max))
-        insert into @tempTable select Trans_ID from Seek_Medical_Advice_Record where Hospital_ID=@Hospital_ID and Patient_ID=@Patient_ID {1}
+        insert into @tempTable select Trans_ID from Seek_Medical_Advice_Record where Hospital_ID+Patient_ID=@KEY {1}
         
         --查出術前資料已存在將刪除的住院號
         select TRANS_ID from SGY_Hospitalization {0}
@@ -498,7 +500,7 @@ public partial class Modules_Basic_mnt_Basic_mnt_04 : ProjBasePage {
                             (aGridData.Rows.Count>0)?("and Trans_ID not in (" + string.Join(",", Enumerable.Range(0, aGridData.Rows.Count).Select(i => "@Trans_ID" + i).ToArray()) +")"):"");
         aParams = new DBParams();
         aParams.Add(new DBParam("@Hospital_ID", aRowData["divHOSPITAL_ID"]));
-        aParams.Add(new DBParam("@Patient_ID", aRowData["txtPATIENT_ID"]));
+        aParams.Add(new DBParam("@KEY", GetQueryString<string>("hidKEY", "")));
         for (int i = 0; i < aGridData.Rows.Count; i++) {
             aParams.Add(new DBParam("@Trans_ID" + i, aGridData.Rows[i]["Trans_ID"].ToString()));
         }
@@ -517,9 +519,9 @@ public partial class Modules_Basic_mnt_Basic_mnt_04 : ProjBasePage {
                 Hospital_ID=? , PATIENT_ID=? , PATIENT_NAME=? , Medical_Record_Number=? , TEL=? ,
                 TEL1=? , TEL2=? , ADDR=? , GENDER=? , BIRTH_DATE=? , 
                 RACE_ID=(select WD_CODE from BSC_WORD where WD_TYPE='PR' and WD_CODE=?) , RACE_OTHER=? , VERIFY_ID=? , VERIFY_DATE=? 
-                where  HOSPITAL_ID+PATIENT_ID=?;
+                where  HOSPITAL_ID+PATIENT_ID=? and HOSPITAL_ID=?;
                 delete from Seek_Medical_Advice_Record
-                where Hospital_ID+Patient_ID=?";
+                where Hospital_ID+Patient_ID=? and Hospital_ID=?";
                 aParams = new DBParams();
                 aParams.Add(new DBParam("@Hospital_ID", aRowData["divHOSPITAL_ID"]));
                 aParams.Add(new DBParam("@PATIENT_ID", aRowData["txtPATIENT_ID"]));
@@ -536,7 +538,9 @@ public partial class Modules_Basic_mnt_Basic_mnt_04 : ProjBasePage {
                 aParams.Add(new DBParam("@VERIFY_ID", UserInfo.GetCurrent().login_UserId));
                 aParams.Add(new DBParam("@VERIFY_DATE", GetSysDateTime()));
                 aParams.Add(new DBParam("@KEY", GetQueryString<string>("hidKEY", "")));
+                aParams.Add(new DBParam("@HOSPITAL_ID", m_HOSPITAL_ID));
                 aParams.Add(new DBParam("@KEY", GetQueryString<string>("hidKEY", "")));
+                aParams.Add(new DBParam("@HOSPITAL_ID", m_HOSPITAL_ID));
                 if (!aDB.ExecuteSQL(aSql, aParams.ToArray())) {
                     if (aDB.Exception != null) {
                         throw new Exception(aDB.Exception.Message);
@@ -596,6 +600,9 @@ public partial class Modules_Basic_mnt_Basic_mnt_04 : ProjBasePage {
     }
 
     private string doDelete() {
+        if (!UserInfo.InAuthorityGroup("admin") && !UserInfo.InAuthorityGroup("root")) {
+            return ProjSettings.GenMsgObj(ProjSettings.MsgKinds.Error, "@l10n_Common.deleteFailed@");
+        }
         DBParams aParams;
         DB aDB = DB.CreateDB(ProjSettings.GetSqlClientConnSettings(ProjSettings.DsnKinds.D1));
         DataTable aGridData = doRecordSplitToDT(GetQueryString<string>("hidGridValue", ""));
@@ -617,14 +624,14 @@ public partial class Modules_Basic_mnt_Basic_mnt_04 : ProjBasePage {
             #endregion
             aSql = string.Format(@"
             declare @tempTable table(TRANS_ID varchar(max))
-            insert into @tempTable select Trans_ID from Seek_Medical_Advice_Record where Hospital_ID+Patient_ID=@KEY
+            insert into @tempTable select Trans_ID from Seek_Medical_Advice_Record where Hospital_ID+Patient_ID=@KEY and Hospital_ID=@HOSPITAL_ID
             {0}
             delete from Seek_Medical_Advice_Record
-            where Hospital_ID+Patient_ID=@KEY;
+            where Hospital_ID+Patient_ID=@KEY and Hospital_ID=@HOSPITAL_ID;
             delete from Patient
-            where HOSPITAL_ID+PATIENT_ID=@KEY",aSql);
+            where HOSPITAL_ID+PATIENT_ID=@KEY and HOSPITAL_ID=@HOSPITAL_ID",aSql);
             aParams = new DBParams();
-            aParams.Add(new DBParam("@HOSPITAL_ID", GetQueryString<string>("divHOSPITAL_ID", "")));
+            aParams.Add(new DBParam("@HOSPITAL_ID", m_HOSPITAL_ID));
             aParams.Add(new DBParam("@KEY", GetQueryString<string>("hidKEY", "")));
             if (!aDB.ExecuteSQL(aSql, aParams.ToArray())) {
                 if (aDB.Exception != null) {
@@ -671,7 +678,7 @@ public partial class Modules_Basic_mnt_Basic_mnt_04 : ProjBasePage {
         dtList.Columns.Add("RowIndex");
         dtList.Columns.Add("Key");
         dtList.Columns.Add("Trans_ID");
-        dtList.Columns.Add("SM_OPERATIVENO");
+        dtList.Columns.Add("SM_OPERATIVENO", typeof(int));
         dtList.Columns.Add("Doctor_ID");
         dtList.Columns.Add("SM_SURGERYID");
         dtList.Columns.Add("Date_of_Admission");
@@ -683,7 +690,7 @@ public partial class Modules_Basic_mnt_Basic_mnt_04 : ProjBasePage {
                 drNew["RowIndex"] = ++aRowIndex;
                 drNew["Trans_ID"] = aListTemp.Split('|')[0].Trim();
                 string aSM_OPERATIVENO = aListTemp.Split('|')[1].Trim();
-                drNew["SM_OPERATIVENO"] = (aSM_OPERATIVENO.Length > 0 && System.Text.RegularExpressions.Regex.IsMatch(aSM_OPERATIVENO, @"^[0-9]$")) ? (object)aSM_OPERATIVENO : DBNull.Value;
+                drNew["SM_OPERATIVENO"] = (aSM_OPERATIVENO.Length > 0 && System.Text.RegularExpressions.Regex.IsMatch(aSM_OPERATIVENO, @"^[0-9]+$")) ? (object)aSM_OPERATIVENO : DBNull.Value;
                 drNew["Doctor_ID"] = aListTemp.Split('|')[2].Trim();
                 drNew["SM_SURGERYID"] = aListTemp.Split('|')[3].Trim();
                 aSM_OPERATIVENO = aListTemp.Split('|')[4].Trim();
@@ -700,7 +707,7 @@ public partial class Modules_Basic_mnt_Basic_mnt_04 : ProjBasePage {
         dtList.DefaultView.RowFilter = "SM_OPERATIVENO is null";
         if (dtList.Rows.Count > dtList.DefaultView.Count) {
             foreach (DataRowView drv in dtList.DefaultView) {
-                drv["SM_OPERATIVENO"] = System.Convert.ToInt16(dtList.Compute("max(SM_OPERATIVENO)", "Trans_ID='" + drv["Trans_ID"].ToString() + "'") as string) + 1;
+                drv["SM_OPERATIVENO"] = System.Convert.ToInt16(dtList.Compute("max(SM_OPERATIVENO)", "Trans_ID='" + drv["Trans_ID"].ToString() + "'") as int?) + 1;
                 drv["Key"] = drv["Trans_ID"].ToString() + drv["SM_OPERATIVENO"].ToString();
             }
         }

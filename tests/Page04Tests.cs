@@ -118,6 +118,7 @@ public class Page04Tests
         Assert.Equal("1980/01/15", patient[0].GetProperty("BIRTH_DATE").GetString());
         Assert.Equal(("2024/01/05", "2024/01/10"), (records[0].GetProperty("Date_of_Admission").GetString(), records[0].GetProperty("Date_of_Discharge").GetString()));
         Assert.Equal("Surgery Detail!!!" + transId + "1", records[0].GetProperty("Function").GetString());
+        Assert.Equal("{l10n_Common.noDataFound}|||[]", new Site("other", "H2").Post(Page, "action", "qryDetail", "value", key));
     }
 
     [Fact]
@@ -128,6 +129,8 @@ public class Page04Tests
         var key = Add(patient, Record(kept));
         var (kind, savedKey, _) = Save("doUpdate", patient, Record(kept, number: "1") + ";" + Record(added), "Alicia", key);
         Assert.Equal(("success", key), (kind, savedKey));
+        new Site("other", "H2").Message(Page, "action", "doUpdate", "hidKEY", key, "divHOSPITAL_ID", "H2", "txtPATIENT_ID", patient,
+            "txtPATIENT_NAME", "Mallory", "hidGridValue", Record(Site.Unique("T"), doctor: "D02"));
         var (detail, records) = Detail(key);
         Assert.Equal("Alicia", detail[0].GetProperty("PATIENT_NAME").GetString());
         Assert.Equal(new[] { kept + "1", added + "1" }, Site.Values(records, "RecordKey"));
@@ -140,9 +143,12 @@ public class Page04Tests
         var (kept, dropped) = (Site.Unique("T"), Site.Unique("T"));
         var key = Add(patient, Record(kept), Record(dropped));
         SurgeryData(dropped);
-        var (kind, _, msg) = Save("doUpdate", patient, Record(kept, number: "1"), "Alicia", key);
-        Assert.Equal("msgbox", kind);
-        Assert.Contains("@l10n_Basic_mnt_04.hasPreoperativeData@", msg);
+        foreach (var newPatient in new[] { patient, Site.Unique("P") })
+        {
+            var (kind, _, msg) = Save("doUpdate", newPatient, Record(kept, number: "1"), "Alicia", key);
+            Assert.Equal("msgbox", kind);
+            Assert.Contains("@l10n_Basic_mnt_04.hasPreoperativeData@", msg);
+        }
         Assert.Equal(2, Detail(key).records.GetArrayLength());
         m_Site.Message(Page, "action", "doDelete", "divHOSPITAL_ID", "H1", "hidKEY", key);
     }
@@ -154,6 +160,9 @@ public class Page04Tests
         var key = Add(Site.Unique("P"), Record(transId));
         var surgeryData = SurgeryData(transId);
         Assert.Equal("1", Site.Sql(surgeryData));
+        Assert.Equal("failure", new Site("nurse", "H1", "staff").Message(Page, "action", "doDelete", "divHOSPITAL_ID", "H1", "hidKEY", key).kind);
+        new Site("other", "H2").Message(Page, "action", "doDelete", "divHOSPITAL_ID", "H2", "hidKEY", key);
+        Assert.Equal(1, Detail(key).records.GetArrayLength());
         Assert.Equal("success", m_Site.Message(Page, "action", "doDelete", "divHOSPITAL_ID", "H1", "hidKEY", key).kind);
         Assert.Equal("{l10n_Common.noDataFound}|||[]", m_Site.Post(Page, "action", "qryDetail", "value", key));
         Assert.Equal("0", Site.Sql(surgeryData));
