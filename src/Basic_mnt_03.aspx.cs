@@ -292,7 +292,7 @@ public partial class Modules_Basic_mnt_Basic_mnt_03 : ProjBasePage, System.Web.S
                 StringBuilder sbSql = new StringBuilder();
                 oParams = new DBParams();
 
-                string[] aSGY_SURGERYCOL = GetQueryString<string>("aSGY_SURGERYCOL", "").Split(',');
+                string[] aSGY_SURGERYCOL = GetQueryString<string>("aSGY_SURGERYCOL", "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string each in aSGY_SURGERYCOL)
                 {
                     sbSql.Append(@"
@@ -306,7 +306,7 @@ public partial class Modules_Basic_mnt_Basic_mnt_03 : ProjBasePage, System.Web.S
                     oParams.Add(new DBParam("@SC_COMPARISONID", each));
                 }
 
-                if (!db.ExecuteSQL(sbSql.ToString(), oParams.ToArray()))
+                if (sbSql.Length > 0 && !db.ExecuteSQL(sbSql.ToString(), oParams.ToArray()))
                 {
                     if (db.Exception != null)
                     {
@@ -318,6 +318,7 @@ public partial class Modules_Basic_mnt_Basic_mnt_03 : ProjBasePage, System.Web.S
             }
             catch (Exception ex)
             {
+                db.RollbackTrans();
                 WriteErrorLog(ex);
                 return ProjSettings.GenMsgObj(ProjSettings.MsgKinds.Failed, "@l10n_Common.insertFailed@<br/>" + ex.Message);
             }
@@ -374,7 +375,7 @@ public partial class Modules_Basic_mnt_Basic_mnt_03 : ProjBasePage, System.Web.S
             StringBuilder sbSql = new StringBuilder();
             oParams = new DBParams();
 
-            string[] aSGY_SURGERYCOL = GetQueryString<string>("aSGY_SURGERYCOL", "").Split(',');
+            string[] aSGY_SURGERYCOL = GetQueryString<string>("aSGY_SURGERYCOL", "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string each in aSGY_SURGERYCOL)
             {
                 sbSql.Append(@"
@@ -388,7 +389,7 @@ public partial class Modules_Basic_mnt_Basic_mnt_03 : ProjBasePage, System.Web.S
                 oParams.Add(new DBParam("@SC_COMPARISONID", each));
             }
 
-            if (!db.ExecuteSQL(sbSql.ToString(), oParams.ToArray()))
+            if (sbSql.Length > 0 && !db.ExecuteSQL(sbSql.ToString(), oParams.ToArray()))
             {
                 if (db.Exception != null)
                 {

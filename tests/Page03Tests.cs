@@ -65,7 +65,9 @@ public class Page03Tests
         var shownToo = Comparison("Intraoperative", "SGY_Hospitalization", "Y");
         var name = Site.Unique("Add");
         var first = Add(name, shown + "," + shownToo);
-        Assert.Equal(int.Parse(first) + 1, int.Parse(Add(Site.Unique("Add"))));
+        var none = Add(Site.Unique("Add"));
+        Assert.Equal(int.Parse(first) + 1, int.Parse(none));
+        Assert.Equal("0", Site.Sql("select count(*) from BSC_SGYCP where SC_SURGERYID=" + none));
         Assert.Equal(shown + "," + shownToo, Detail(first).GetProperty("SGY_SURGERYCOL").GetString());
         var (kind, _, msg) = Save("doInsert", name, shown);
         Assert.Equal("warning", kind);
@@ -112,6 +114,8 @@ public class Page03Tests
         Assert.Equal(("success", key), (kind, savedKey));
         Assert.Equal(renamed, Detail(key).GetProperty("SGY_SURGERYNAME").GetString());
         Assert.Equal(second, Detail(key).GetProperty("SGY_SURGERYCOL").GetString());
+        Assert.Equal("success", Save("doUpdate", renamed, "", key).kind);
+        Assert.Equal("0", Site.Sql("select count(*) from BSC_SGYCP where SC_SURGERYID=" + key));
         Assert.Equal("warning", Save("doUpdate", other, first, key).kind);
         Assert.Equal(renamed, Detail(key).GetProperty("SGY_SURGERYNAME").GetString());
     }
