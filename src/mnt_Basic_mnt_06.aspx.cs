@@ -34,6 +34,10 @@ public partial class Modules_Basic_mnt_Basic_mnt_06 : ProjBasePage
     private static readonly Regex OrderPattern = new Regex(
         @"^\s*order\s+by\s+(\[\w+\]|\w+)(\s+(asc|desc))?(\s*,\s*(\[\w+\]|\w+)(\s+(asc|desc))?)*\s*$",
         RegexOptions.IgnoreCase);
+    /// <summary>
+    /// Held by doInsert from reading the next key until its row is inserted
+    /// </summary>
+    private static readonly object objLock = new object();
     #endregion
 
     #region Functions
@@ -314,10 +318,12 @@ public partial class Modules_Basic_mnt_Basic_mnt_06 : ProjBasePage
         var db = DB.CreateDB(ProjSettings.GetOdbcConnSettings
             (ProjSettings.DsnKinds.Project));
 
+        lock (objLock)
         try
         {
             // The next key is the current maximum plus one, or 1 when the table is empty. It is
-            // read in a separate statement before the insert.
+            // read in a separate statement before the insert, under objLock, so that two inserts
+            // at once do not take the same key.
             String maxKey = "select isnull((select max(CP_COMPARISONID) from SYS_COMPARISON),0)+1";
             var insKey = db.QueryFld<string>(maxKey, (DBParam[])null, "1");
             string sql = @"
